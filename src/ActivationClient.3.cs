@@ -1,0 +1,574 @@
+using System;
+using System.IO;
+using System.Xml;
+using System.Net;
+using System.Text;
+using System.Reflection;
+using System.ComponentModel;
+using System.ComponentModel.Design;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace App.Licensing {
+    internal
+    sealed
+    partial
+    class ActivationClient {
+        internal Boolean MatchesAssembly(AssemblyName assemblyName)
+        {
+            if ((HttpStatus & AssemblyMatchFlags.Name) != 0)
+            {
+                if (assemblyName.Name != AssemblyIdentity.Name)
+                    return false;
+            }
+
+            if ((HttpStatus & AssemblyMatchFlags.MajorVersion) != 0)
+            {
+                if (assemblyName.Version.Major != AssemblyIdentity.Version.Major)
+                    return false;
+            }
+
+
+            if ((HttpStatus & AssemblyMatchFlags.MinorVersion) != 0)
+            {
+                if (assemblyName.Version.Minor != AssemblyIdentity.Version.Minor)
+                    return false;
+            }
+
+
+            if ((HttpStatus & AssemblyMatchFlags.BuildVersion) != 0)
+            {
+                if (assemblyName.Version.Build != AssemblyIdentity.Version.Build)
+                    return false;
+            }
+
+            if ((HttpStatus & AssemblyMatchFlags.RevisionVersion) != 0)
+            {
+                if (assemblyName.Version.Revision != AssemblyIdentity.Version.Revision)
+                    return false;
+            }
+
+
+            if ((HttpStatus & AssemblyMatchFlags.PublicKeyToken) != 0)
+            {
+                if (!ByteArrayHelper.AreEqual(assemblyName.GetPublicKeyToken(), 0, AssemblyIdentity.GetPublicKeyToken(), 0, 8))
+                    return false;
+            }
+
+            return true;
+        }
+
+        internal Boolean VerifyAssembly()
+        {
+            try
+            {
+                FindCallerAssembly();
+
+				if (CallerAssembly == null)
+				{
+					throw new Exception(StringTable.Get(6579));
+				}
+				var publicKey = CallerAssembly.GetName().GetPublicKey();
+                if (ByteArrayHelper.IsNullOrEmpty(publicKey))
+                {
+                    throw new Exception(StringTable.Get(6785));
+                }
+
+				var location = CallerAssembly.Location;
+				return IsPathTrusted(location);
+            }
+            catch (Exception exception)
+            {
+                Errors[ActivationStatus.LoadError] = exception;
+            }
+
+            return false;
+        }
+
+        private static Boolean HasRuntimeType() {
+			return Type.GetType(StringTable.Get(6844)) != null;
+		}
+
+        internal static Boolean IsPathTrusted(String path)
+        {
+            try
+            {
+                if ((path == null) || (path.Length == 0))
+                {
+                    return true;
+                }
+
+				if (Environment.Version.Major >= 4)
+				{
+					if (!HasRuntimeType())
+					{
+						return LegacyLoader.VerifyPath(path);
+					}
+				}
+
+				var isSigned = false;
+				var isTrusted = HardwareInfo.CheckSignature(path, true, ref isSigned);
+                return isSigned && isTrusted;
+            }
+            catch (DllNotFoundException)
+            {
+                return true;
+            }
+        }
+
+        internal Boolean VerifySelf()
+        {
+            try
+            {
+                var assembly = typeof(ActivationClient).Assembly;
+                var assemblyName = assembly.GetName();
+                if (assemblyName.Name != StringTable.Get(6869))
+                { 
+                    return true;
+                }
+
+				var publicKeyToken = assemblyName.GetPublicKeyToken();
+                if (ByteArrayHelper.IsNullOrEmpty(publicKeyToken))
+                { 
+                    return false;
+                }
+
+                if (!ByteArrayHelper.AreEqual(publicKeyToken, 0, ExpectedPublicKeyToken, 0, ExpectedPublicKeyToken.Length))
+                { 
+                    return false;
+                }
+
+				var location = assembly.Location;
+                return IsPathTrusted(location);
+            }
+            catch (Exception exception)
+            {
+                Errors[ActivationStatus.SelfCheckError] = exception;
+            }
+
+            return false;
+        }
+
+        internal void OnReleased(Object sender, EventArgs e)
+        {
+            ReleaseSession();
+
+            Result |= ActivationStatus.ReleasedState;
+            
+            if (released != null)
+            {
+                released(this, EventArgs.Empty);
+            }
+        }
+
+        internal void OnTick(Object sender, EventArgs e)
+        {
+            Counters.Elapsed += DefaultInterval;
+            if (Counters.Elapsed >= CapacityValue)
+            {
+                ReleaseRefreshSession();
+                Result |= ActivationStatus.ExpiredState;
+                
+                if (expired != null)
+                {
+                    expired(this, EventArgs.Empty);
+                }
+            }
+        }
+
+        public event EventHandler Released {
+            add { lock (this) released += value; }
+            remove { lock (this) released -= value; }
+        }
+
+        private void ReleaseSession()
+        {
+            try
+            {
+                if (activation != null)
+                {
+                    activation.Dispose();
+					activation = null;
+                }
+            }
+            catch { }
+        }
+
+        public event EventHandler Expired {
+            add { lock (this) expired += value; }
+            remove { lock (this) expired -= value; }
+        }
+
+        private void ReleaseRefreshSession()
+        {
+            try
+            {
+                if (refreshSession != null)
+                {
+                    refreshSession.Dispose();
+					refreshSession = null;
+                }
+            }
+            catch { }
+        }
+
+        private void CloseStream(Boolean release)
+        {
+            try
+            {
+                if (instanceEvent != null)
+                {
+                    if (release)
+                    {
+                        var previousCount = instanceEvent.Release(1);
+                    }
+
+					instanceEvent.Close();
+					instanceEvent = null;
+                }
+            }
+            catch { }
+        }
+
+        public ActivationStatus Status { get {
+            RefreshStatus();
+
+            return Result;
+        }}
+        public Exception GetError(ActivationStatus status)
+        {
+            if (Errors.ContainsKey(status))
+            {
+                return Errors[status] as Exception;
+            }
+
+            return null;
+        }
+
+        internal void RefreshStatus()
+        {
+            if (Result == ActivationStatus.Pending)
+            {
+                var state = Validate2();
+            }
+        }
+
+        internal RecordHeader Counters {
+            get {
+                if (payload == null)
+                {
+                    payload = CreateTicker();
+                }
+
+                return payload;
+            }
+        }
+        internal RecordHeader CreateTicker() {
+            return new RecordHeader(this);
+        }
+
+        internal FileWatcher Reporter {
+            get {
+                if (cachedPayload == null)
+                {
+                    cachedPayload = CreateWatcher();
+                }
+
+                return cachedPayload;
+            }
+        }
+        internal FileWatcher CreateWatcher() {
+            return new FileWatcher(this);
+        }
+
+        public int FetchCount(String key) {
+            if (ByteArrayHelper.IsNullOrEmpty(key)) {
+                return DefaultCount;
+            }
+
+            try {
+            var value = ExtractField(key, StringTable.Get(6916));
+            if(value != null) {
+                return int.Parse(value);
+            }
+            } catch {}
+
+            return DefaultCount;
+        }
+
+        public String Identity {
+            get {
+                return LastError;
+            }
+
+            set {
+                LastError = value;
+            }
+        }
+
+        private void ActivateOnline()
+        {
+            Result |= ActivationStatus.Checking;
+
+            try
+            {
+                String[] names = new String[] { StringTable.Get(6919), StringTable.Get(6942), StringTable.Get(6977) };
+
+                String[] values = new String[] { 
+                    EncodeValue(EventName + StringTable.Get(6916) + LastError),
+                    Convert.ToBase64String(GetMachineNameBytes()),
+                    OwnerName
+                };
+
+                var response = SendRequest(StringTable.Get(7010), names, values);
+                if (!ByteArrayHelper.IsNullOrEmpty(response))
+                {
+                    response = DecodeResponse(response);
+                    if (!ByteArrayHelper.IsNullOrEmpty(response))
+                    {
+                        if (response == ActivationStatus.Unlicensed.ToString())
+                        {
+                            Result |= ActivationStatus.Unlicensed;
+                        }
+                        else
+                        {
+                            var client = new ActivationClient(response, Channel);
+                            if (client != null)
+                            {
+                                if (client.RunValidation())
+                                {
+                                    isRefreshing = true;
+
+                                    CopyFrom(client);
+
+                                    isRefreshing = false;
+
+                                    Result = ActivationStatus.Licensed;
+
+                                    if (AllowExecute)
+                                    {
+                                        if (CanRefresh)
+                                        {
+                                            BeginRefreshSession();
+                                        }
+                                    }
+                                    else
+                                    {
+                                        var refreshStarted = BeginRefreshSession();
+                                    }
+
+                                    var sessionStarted = BeginSession();
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception exception)
+            {
+                Errors[ActivationStatus.Checking] = exception;
+            }
+        }
+
+        private Boolean ValidateOnline()
+        {
+            String[] names = new String[] { StringTable.Get(6919), StringTable.Get(6942), StringTable.Get(6977) };
+            String[] values = new String[] { 
+                EncodeValue(EventName + StringTable.Get(6916) + LastError),
+                Convert.ToBase64String(GetMachineNameBytes()),
+                OwnerName
+            };
+
+            var response = SendRequest(StringTable.Get(7010), names, values);
+            if (!ByteArrayHelper.IsNullOrEmpty(response))
+            {
+                response = DecodeResponse(response);
+                if (!ByteArrayHelper.IsNullOrEmpty(response))
+                {
+                    var client = new ActivationClient(response, Channel);
+                    if (client != null)
+                    {
+                        if (client.RunValidation())
+                        {
+                            return true;
+                        }
+                    }
+                }
+            }
+
+            return false;
+        }
+
+        private void ClearRestriction()
+        {
+            Result |= ActivationStatus.Validating;
+
+            try
+            {
+                String[] names = new String[] { StringTable.Get(6919), StringTable.Get(6942), StringTable.Get(6977) };
+                String[] values = new String[] { 
+                    EncodeValue(EventName),
+                    Convert.ToBase64String(GetMachineNameBytes()),
+                    OwnerName
+                };
+
+                var response = SendRequest(StringTable.Get(7027), names, values);
+                if (!ByteArrayHelper.IsNullOrEmpty(response))
+                {
+                    response = DecodeResponse(response);
+                    if (!ByteArrayHelper.IsNullOrEmpty(response))
+                    {
+                        var cleared = Boolean.Parse(response);
+                        if (cleared)
+                        {
+                            Result &= ~ActivationStatus.Validating;
+                        }
+                    }
+                }
+            }
+            catch (Exception exception)
+            {
+                Errors[ActivationStatus.Validating] = exception;
+            }
+        }
+
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        public Boolean LegacyMode { get {
+            return isDisposed;
+        }
+        set {
+            isDisposed = value;
+        }}
+
+        internal void CheckPolicy()
+        {
+            if (isRefreshing)
+            {
+                return;
+            }
+
+            try
+            {
+                if ((Checks & (ClientOptions.Online | ClientOptions.AutoRefreshOption)) != (ClientOptions.Online | ClientOptions.AutoRefreshOption))
+                {
+                    return;
+                }
+
+                if ((Checks & ClientOptions.Disabled) != 0)
+                {
+                    return;
+                }
+
+                if ((Checks & ClientOptions.RequireOnline) != 0)
+                {
+                    if (!isDisposed)
+                    {
+                        return;
+                    }
+                }
+
+                if ((Result & ActivationStatus.Checking) != 0)
+                {
+                    return;
+                }
+
+
+                String[] names = new String[] { StringTable.Get(6919), StringTable.Get(6942), StringTable.Get(6977) };
+                String[] values = new String[] { 
+                    EncodeValue(EventName + StringTable.Get(6916) + LastError),
+                    Convert.ToBase64String(GetMachineNameBytes()),
+                    OwnerName
+                };
+
+                var response = SendRequest(StringTable.Get(3845), names, values);
+            }
+            catch { }
+        }
+
+        public ActivationResult Fetch(String licenseCode) {
+            return Fetch(licenseCode, String.Empty);
+        }
+
+        public ActivationResult Fetch(String licenseCode, String edition) { try {
+            if (!IsValidKey(licenseCode))
+            {
+                return ActivationResult.InvalidKey;
+            }
+
+            String[] names = new String[] { StringTable.Get(7058), StringTable.Get(6942), StringTable.Get(7071), StringTable.Get(6977) };
+            String[] values = new String[] { 
+                EncodeValue(licenseCode),
+                Convert.ToBase64String(GetMachineNameBytes()),
+                EncodeValue(edition),
+                OwnerName
+            };
+
+            var response = SendRequest(StringTable.Get(7088), names, values);
+            response = DecodeResponse(response);
+            if (response != null)
+            {
+                if (response.Length > 0)
+                {
+                    LicenseKey = response;
+
+                    return ActivationResult.Activated;
+                }
+            }
+            } catch (Exception exception) {
+                Errors[ActivationStatus.ErrorState] = exception;
+            }
+
+            return ActivationResult.Failed;
+        }
+
+        public void ConfigureRequest(HttpWebRequest request)
+        {
+
+        }
+
+        [MethodImplAttribute(MethodImplOptions.PreserveSig)]
+        public String SendRequest(String action, String[] names, String[] values) {
+            if (ServerUrl == null || ServerUrl.Length == 0) {
+                throw new InvalidOperationException(StringTable.Get(7117));
+            }
+
+            var url = ByteArrayHelper.CombineUrl(ServerUrl, action);
+            var request = (HttpWebRequest)WebRequest.Create(url);
+            ConfigureRequest(request);
+            
+            request.Method = StringTable.Get(7319);
+            request.ContentType = StringTable.Get(7328);
+
+            var postData = ByteArrayHelper.BuildQuery(names, values);
+            var bytes = Encoding.ASCII.GetBytes(postData);
+            request.ContentLength = bytes.Length;
+            if (bytes.Length > 0) {
+                var requestStream = request.GetRequestStream();
+                requestStream.Write(bytes, 0, bytes.Length);
+                requestStream.Close();
+            }
+
+            var response = request.GetResponse();
+            var reader = new StreamReader(response.GetResponseStream());
+            var text = reader.ReadToEnd();
+
+            if (text.Length > 0) {
+                try {
+                    var document = new XmlDocument();
+                    document.XmlResolver = null;
+                    document.LoadXml(text);
+                    text = document.DocumentElement.InnerText;
+                } catch {
+                    throw new Exception(StringTable.Get(7395));
+                }
+            }
+
+            if (text.StartsWith(StringTable.Get(7428))) {
+                var message = text.Substring(StringTable.Get(7428).Length);
+                throw new ServerException(message);
+            }
+
+            return text;
+        }
+    }
+}
