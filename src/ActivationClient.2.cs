@@ -33,7 +33,7 @@ namespace App.Licensing
                     return;
                 }
                 byte[] data = Convert.FromBase64String(value);
-                ExtraData = data;
+                ExpectedId = data;
             }
         }
 
@@ -90,7 +90,7 @@ namespace App.Licensing
             byte[] bytes = Encoding.UTF8.GetBytes(machineName);
             if (hashEnabled)
             {
-                bytes = HashUtil.Hash(bytes, 32771u);
+                bytes = HashUtil.ComputeHash(bytes, 32771u);
             }
             return bytes;
         }
@@ -271,7 +271,7 @@ namespace App.Licensing
                 {
                     try
                     {
-                        int remaining = CapacityValue - Counters.UsedCapacity;
+                        int remaining = CapacityValue - Counters.Elapsed;
                         if (remaining <= 0)
                         {
                             Result |= LicenseState.ExpiredState;

@@ -16,42 +16,42 @@ namespace App.Licensing {
     class ActivationClient {
         internal Boolean MatchesAssembly(AssemblyName assemblyName)
         {
-            if ((HttpStatus & AssemblyMatchFlags.Name) != 0)
+            if ((CurrentReadMode & AssemblyMatchFlags.Name) != 0)
             {
                 if (assemblyName.Name != AssemblyIdentity.Name)
                     return false;
             }
 
-            if ((HttpStatus & AssemblyMatchFlags.MajorVersion) != 0)
+            if ((CurrentReadMode & AssemblyMatchFlags.MajorVersion) != 0)
             {
                 if (assemblyName.Version.Major != AssemblyIdentity.Version.Major)
                     return false;
             }
 
 
-            if ((HttpStatus & AssemblyMatchFlags.MinorVersion) != 0)
+            if ((CurrentReadMode & AssemblyMatchFlags.MinorVersion) != 0)
             {
                 if (assemblyName.Version.Minor != AssemblyIdentity.Version.Minor)
                     return false;
             }
 
 
-            if ((HttpStatus & AssemblyMatchFlags.BuildVersion) != 0)
+            if ((CurrentReadMode & AssemblyMatchFlags.BuildVersion) != 0)
             {
                 if (assemblyName.Version.Build != AssemblyIdentity.Version.Build)
                     return false;
             }
 
-            if ((HttpStatus & AssemblyMatchFlags.RevisionVersion) != 0)
+            if ((CurrentReadMode & AssemblyMatchFlags.RevisionVersion) != 0)
             {
                 if (assemblyName.Version.Revision != AssemblyIdentity.Version.Revision)
                     return false;
             }
 
 
-            if ((HttpStatus & AssemblyMatchFlags.PublicKeyToken) != 0)
+            if ((CurrentReadMode & AssemblyMatchFlags.PublicKeyToken) != 0)
             {
-                if (!ByteArrayHelper.AreEqual(assemblyName.GetPublicKeyToken(), 0, AssemblyIdentity.GetPublicKeyToken(), 0, 8))
+                if (!ArrayUtil.RangeEquals(assemblyName.GetPublicKeyToken(), 0, AssemblyIdentity.GetPublicKeyToken(), 0, 8))
                     return false;
             }
 
@@ -66,12 +66,12 @@ namespace App.Licensing {
 
 				if (CallerAssembly == null)
 				{
-					throw new Exception(StringTable.Get(6579));
+					throw new Exception(MessageCatalog.GetString(6579));
 				}
 				var publicKey = CallerAssembly.GetName().GetPublicKey();
-                if (ByteArrayHelper.IsNullOrEmpty(publicKey))
+                if (ArrayUtil.IsNullOrEmpty(publicKey))
                 {
-                    throw new Exception(StringTable.Get(6785));
+                    throw new Exception(MessageCatalog.GetString(6785));
                 }
 
 				var location = CallerAssembly.Location;
@@ -79,14 +79,14 @@ namespace App.Licensing {
             }
             catch (Exception exception)
             {
-                Errors[ActivationStatus.LoadError] = exception;
+                Errors[LicenseState.LoadError] = exception;
             }
 
             return false;
         }
 
         private static Boolean HasRuntimeType() {
-			return Type.GetType(StringTable.Get(6844)) != null;
+			return Type.GetType(MessageCatalog.GetString(6844)) != null;
 		}
 
         internal static Boolean IsPathTrusted(String path)
@@ -122,18 +122,18 @@ namespace App.Licensing {
             {
                 var assembly = typeof(ActivationClient).Assembly;
                 var assemblyName = assembly.GetName();
-                if (assemblyName.Name != StringTable.Get(6869))
+                if (assemblyName.Name != MessageCatalog.GetString(6869))
                 { 
                     return true;
                 }
 
 				var publicKeyToken = assemblyName.GetPublicKeyToken();
-                if (ByteArrayHelper.IsNullOrEmpty(publicKeyToken))
+                if (ArrayUtil.IsNullOrEmpty(publicKeyToken))
                 { 
                     return false;
                 }
 
-                if (!ByteArrayHelper.AreEqual(publicKeyToken, 0, ExpectedPublicKeyToken, 0, ExpectedPublicKeyToken.Length))
+                if (!ArrayUtil.RangeEquals(publicKeyToken, 0, ExpectedPublicKeyToken, 0, ExpectedPublicKeyToken.Length))
                 { 
                     return false;
                 }
@@ -143,7 +143,7 @@ namespace App.Licensing {
             }
             catch (Exception exception)
             {
-                Errors[ActivationStatus.SelfCheckError] = exception;
+                Errors[LicenseState.SelfCheckError] = exception;
             }
 
             return false;
@@ -153,7 +153,7 @@ namespace App.Licensing {
         {
             ReleaseSession();
 
-            Result |= ActivationStatus.ReleasedState;
+            Result |= LicenseState.ReleasedState;
             
             if (released != null)
             {
@@ -167,7 +167,7 @@ namespace App.Licensing {
             if (Counters.Elapsed >= CapacityValue)
             {
                 ReleaseRefreshSession();
-                Result |= ActivationStatus.ExpiredState;
+                Result |= LicenseState.ExpiredState;
                 
                 if (expired != null)
                 {
@@ -230,12 +230,12 @@ namespace App.Licensing {
             catch { }
         }
 
-        public ActivationStatus Status { get {
+        public LicenseState Status { get {
             RefreshStatus();
 
             return Result;
         }}
-        public Exception GetError(ActivationStatus status)
+        public Exception GetError(LicenseState status)
         {
             if (Errors.ContainsKey(status))
             {
@@ -247,7 +247,7 @@ namespace App.Licensing {
 
         internal void RefreshStatus()
         {
-            if (Result == ActivationStatus.Pending)
+            if (Result == LicenseState.Pending)
             {
                 var state = Validate2();
             }
@@ -282,12 +282,12 @@ namespace App.Licensing {
         }
 
         public int FetchCount(String key) {
-            if (ByteArrayHelper.IsNullOrEmpty(key)) {
+            if (ArrayUtil.IsNullOrEmpty(key)) {
                 return DefaultCount;
             }
 
             try {
-            var value = ExtractField(key, StringTable.Get(6916));
+            var value = ExtractField(key, MessageCatalog.GetString(6916));
             if(value != null) {
                 return int.Parse(value);
             }
@@ -308,27 +308,27 @@ namespace App.Licensing {
 
         private void ActivateOnline()
         {
-            Result |= ActivationStatus.Checking;
+            Result |= LicenseState.Checking;
 
             try
             {
-                String[] names = new String[] { StringTable.Get(6919), StringTable.Get(6942), StringTable.Get(6977) };
+                String[] names = new String[] { MessageCatalog.GetString(6919), MessageCatalog.GetString(6942), MessageCatalog.GetString(6977) };
 
                 String[] values = new String[] { 
-                    EncodeValue(EventName + StringTable.Get(6916) + LastError),
+                    Encrypt(EventName + MessageCatalog.GetString(6916) + LastError),
                     Convert.ToBase64String(GetMachineNameBytes()),
                     OwnerName
                 };
 
-                var response = SendRequest(StringTable.Get(7010), names, values);
-                if (!ByteArrayHelper.IsNullOrEmpty(response))
+                var response = SendRequest(MessageCatalog.GetString(7010), names, values);
+                if (!ArrayUtil.IsNullOrEmpty(response))
                 {
-                    response = DecodeResponse(response);
-                    if (!ByteArrayHelper.IsNullOrEmpty(response))
+                    response = Decrypt(response);
+                    if (!ArrayUtil.IsNullOrEmpty(response))
                     {
-                        if (response == ActivationStatus.Unlicensed.ToString())
+                        if (response == LicenseState.Unlicensed.ToString())
                         {
-                            Result |= ActivationStatus.Unlicensed;
+                            Result |= LicenseState.Unlicensed;
                         }
                         else
                         {
@@ -339,11 +339,11 @@ namespace App.Licensing {
                                 {
                                     isRefreshing = true;
 
-                                    CopyFrom(client);
+                                    AssignFrom(client);
 
                                     isRefreshing = false;
 
-                                    Result = ActivationStatus.Licensed;
+                                    Result = LicenseState.Licensed;
 
                                     if (AllowExecute)
                                     {
@@ -366,24 +366,24 @@ namespace App.Licensing {
             }
             catch (Exception exception)
             {
-                Errors[ActivationStatus.Checking] = exception;
+                Errors[LicenseState.Checking] = exception;
             }
         }
 
         private Boolean ValidateOnline()
         {
-            String[] names = new String[] { StringTable.Get(6919), StringTable.Get(6942), StringTable.Get(6977) };
+            String[] names = new String[] { MessageCatalog.GetString(6919), MessageCatalog.GetString(6942), MessageCatalog.GetString(6977) };
             String[] values = new String[] { 
-                EncodeValue(EventName + StringTable.Get(6916) + LastError),
+                Encrypt(EventName + MessageCatalog.GetString(6916) + LastError),
                 Convert.ToBase64String(GetMachineNameBytes()),
                 OwnerName
             };
 
-            var response = SendRequest(StringTable.Get(7010), names, values);
-            if (!ByteArrayHelper.IsNullOrEmpty(response))
+            var response = SendRequest(MessageCatalog.GetString(7010), names, values);
+            if (!ArrayUtil.IsNullOrEmpty(response))
             {
-                response = DecodeResponse(response);
-                if (!ByteArrayHelper.IsNullOrEmpty(response))
+                response = Decrypt(response);
+                if (!ArrayUtil.IsNullOrEmpty(response))
                 {
                     var client = new ActivationClient(response, Channel);
                     if (client != null)
@@ -401,34 +401,34 @@ namespace App.Licensing {
 
         private void ClearRestriction()
         {
-            Result |= ActivationStatus.Validating;
+            Result |= LicenseState.Validating;
 
             try
             {
-                String[] names = new String[] { StringTable.Get(6919), StringTable.Get(6942), StringTable.Get(6977) };
+                String[] names = new String[] { MessageCatalog.GetString(6919), MessageCatalog.GetString(6942), MessageCatalog.GetString(6977) };
                 String[] values = new String[] { 
-                    EncodeValue(EventName),
+                    Encrypt(EventName),
                     Convert.ToBase64String(GetMachineNameBytes()),
                     OwnerName
                 };
 
-                var response = SendRequest(StringTable.Get(7027), names, values);
-                if (!ByteArrayHelper.IsNullOrEmpty(response))
+                var response = SendRequest(MessageCatalog.GetString(7027), names, values);
+                if (!ArrayUtil.IsNullOrEmpty(response))
                 {
-                    response = DecodeResponse(response);
-                    if (!ByteArrayHelper.IsNullOrEmpty(response))
+                    response = Decrypt(response);
+                    if (!ArrayUtil.IsNullOrEmpty(response))
                     {
                         var cleared = Boolean.Parse(response);
                         if (cleared)
                         {
-                            Result &= ~ActivationStatus.Validating;
+                            Result &= ~LicenseState.Validating;
                         }
                     }
                 }
             }
             catch (Exception exception)
             {
-                Errors[ActivationStatus.Validating] = exception;
+                Errors[LicenseState.Validating] = exception;
             }
         }
 
@@ -449,17 +449,17 @@ namespace App.Licensing {
 
             try
             {
-                if ((Checks & (ClientOptions.Online | ClientOptions.AutoRefreshOption)) != (ClientOptions.Online | ClientOptions.AutoRefreshOption))
+                if ((Checks & (CheckKind.Online | CheckKind.AutoRefreshOption)) != (CheckKind.Online | CheckKind.AutoRefreshOption))
                 {
                     return;
                 }
 
-                if ((Checks & ClientOptions.Disabled) != 0)
+                if ((Checks & CheckKind.Disabled) != 0)
                 {
                     return;
                 }
 
-                if ((Checks & ClientOptions.RequireOnline) != 0)
+                if ((Checks & CheckKind.RequireOnline) != 0)
                 {
                     if (!isDisposed)
                     {
@@ -467,20 +467,20 @@ namespace App.Licensing {
                     }
                 }
 
-                if ((Result & ActivationStatus.Checking) != 0)
+                if ((Result & LicenseState.Checking) != 0)
                 {
                     return;
                 }
 
 
-                String[] names = new String[] { StringTable.Get(6919), StringTable.Get(6942), StringTable.Get(6977) };
+                String[] names = new String[] { MessageCatalog.GetString(6919), MessageCatalog.GetString(6942), MessageCatalog.GetString(6977) };
                 String[] values = new String[] { 
-                    EncodeValue(EventName + StringTable.Get(6916) + LastError),
+                    Encrypt(EventName + MessageCatalog.GetString(6916) + LastError),
                     Convert.ToBase64String(GetMachineNameBytes()),
                     OwnerName
                 };
 
-                var response = SendRequest(StringTable.Get(3845), names, values);
+                var response = SendRequest(MessageCatalog.GetString(3845), names, values);
             }
             catch { }
         }
@@ -495,16 +495,16 @@ namespace App.Licensing {
                 return ActivationResult.InvalidKey;
             }
 
-            String[] names = new String[] { StringTable.Get(7058), StringTable.Get(6942), StringTable.Get(7071), StringTable.Get(6977) };
+            String[] names = new String[] { MessageCatalog.GetString(7058), MessageCatalog.GetString(6942), MessageCatalog.GetString(7071), MessageCatalog.GetString(6977) };
             String[] values = new String[] { 
-                EncodeValue(licenseCode),
+                Encrypt(licenseCode),
                 Convert.ToBase64String(GetMachineNameBytes()),
-                EncodeValue(edition),
+                Encrypt(edition),
                 OwnerName
             };
 
-            var response = SendRequest(StringTable.Get(7088), names, values);
-            response = DecodeResponse(response);
+            var response = SendRequest(MessageCatalog.GetString(7088), names, values);
+            response = Decrypt(response);
             if (response != null)
             {
                 if (response.Length > 0)
@@ -515,7 +515,7 @@ namespace App.Licensing {
                 }
             }
             } catch (Exception exception) {
-                Errors[ActivationStatus.ErrorState] = exception;
+                Errors[LicenseState.ErrorState] = exception;
             }
 
             return ActivationResult.Failed;
@@ -528,18 +528,18 @@ namespace App.Licensing {
 
         [MethodImplAttribute(MethodImplOptions.PreserveSig)]
         public String SendRequest(String action, String[] names, String[] values) {
-            if (ServerUrl == null || ServerUrl.Length == 0) {
-                throw new InvalidOperationException(StringTable.Get(7117));
+            if (ServerAddress == null || ServerAddress.Length == 0) {
+                throw new InvalidOperationException(MessageCatalog.GetString(7117));
             }
 
-            var url = ByteArrayHelper.CombineUrl(ServerUrl, action);
+            var url = ArrayUtil.CombineUrl(ServerAddress, action);
             var request = (HttpWebRequest)WebRequest.Create(url);
             ConfigureRequest(request);
             
-            request.Method = StringTable.Get(7319);
-            request.ContentType = StringTable.Get(7328);
+            request.Method = MessageCatalog.GetString(7319);
+            request.ContentType = MessageCatalog.GetString(7328);
 
-            var postData = ByteArrayHelper.BuildQuery(names, values);
+            var postData = ArrayUtil.BuildQuery(names, values);
             var bytes = Encoding.ASCII.GetBytes(postData);
             request.ContentLength = bytes.Length;
             if (bytes.Length > 0) {
@@ -559,12 +559,12 @@ namespace App.Licensing {
                     document.LoadXml(text);
                     text = document.DocumentElement.InnerText;
                 } catch {
-                    throw new Exception(StringTable.Get(7395));
+                    throw new Exception(MessageCatalog.GetString(7395));
                 }
             }
 
-            if (text.StartsWith(StringTable.Get(7428))) {
-                var message = text.Substring(StringTable.Get(7428).Length);
+            if (text.StartsWith(MessageCatalog.GetString(7428))) {
+                var message = text.Substring(MessageCatalog.GetString(7428).Length);
                 throw new ServerException(message);
             }
 

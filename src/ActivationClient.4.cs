@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using LogicNP.CryptoLicensing;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
