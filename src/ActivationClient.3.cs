@@ -551,6 +551,7 @@ namespace App.Licensing {
             var response = request.GetResponse();
             var reader = new StreamReader(response.GetResponseStream());
             var text = reader.ReadToEnd();
+            response.Close();
 
             if (text.Length > 0) {
                 try {

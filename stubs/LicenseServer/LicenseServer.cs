@@ -11,7 +11,7 @@ using System.Threading;
 
 namespace App.Licensing.Stubs
 {
-    internal sealed class LicenseServer : IDisposable
+    public sealed class LicenseServer : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
         private readonly Thread thread;
