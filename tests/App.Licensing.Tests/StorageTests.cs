@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace App.Licensing.Tests
@@ -33,6 +34,22 @@ namespace App.Licensing.Tests
             Assert.True(reader.TryDelete());
             Assert.False(File.Exists(path));
             Assert.False(reader.TryDelete());
+        }
+
+        [Fact]
+        public void AChangedLicenseFileIsLoadedAgain()
+        {
+            string path = TestKeys.TempPath();
+            File.WriteAllText(path, "Zmlyc3Q=");
+            ActivationClient client = NewClient(LicenseKind.File, string.Empty);
+            client.ProductKey = path;
+            Assert.True(client.TryLoad());
+
+            client.Reporter.Update();
+            File.WriteAllText(path, Code);
+
+            Assert.True(SpinWait.SpinUntil(() => client.LicenseKey == Code, 10000));
+            client.ClearCache();
         }
 
         [Fact]

@@ -92,6 +92,54 @@ namespace App.Licensing.Tests
         }
 
         [Fact]
+        public void UnprotectEncodesTheStateWithTheServerKey()
+        {
+            ActivationClient client = new ActivationClient(string.Empty, Key);
+            client.AllowRead = true;
+            client.ServerResponse = new byte[] { 1, 2, 3 };
+
+            byte[] encoded = Convert.FromBase64String(client.Unprotect());
+            byte[] state = CipherUtil.Decrypt(encoded, client.ServerResponse);
+
+            Assert.Equal((int)CheckKind.AllowWrite, BitConverter.ToInt32(state, 0));
+            Assert.Equal(CheckKind.AllowRead, client.Checks);
+        }
+
+        [Fact]
+        public void AVerifiedPayloadLoadsEveryLicenseField()
+        {
+            ActivationClient source = new ActivationClient(string.Empty, Key);
+            source.Checks = CheckKind.MachineBound | CheckKind.Expiration;
+            source.ExpiresAt = new DateTime(2030, 1, 2);
+            source.ExpectedId = new byte[] { 9, 8 };
+            source.Edition = "user=Ann";
+            source.CapacityValue = 60;
+            source.AssemblyIdentity = new AssemblyName("Product");
+            ActivationClient target = new ActivationClient(string.Empty, Key);
+
+            target.Deserialize(source.Serialize());
+
+            Assert.Equal(source.Serialize(), target.Serialize());
+            Assert.Equal(source.ExpiresAt, target.ExpiresAt);
+            Assert.Equal("Ann", target.GetLicenseInfo("user")["user"]);
+            target.ResetState();
+            Assert.Equal(new ActivationClient(string.Empty, Key).Serialize(), target.Serialize());
+        }
+
+        [Fact]
+        public void TheValidityPeriodRestrictsAfterItsDays()
+        {
+            ActivationClient client = new ActivationClient(string.Empty, Key);
+            client.InstallDate = DateTime.Now.AddDays(-31);
+            Assert.False(client.CheckRestricted());
+
+            client.ValidityPeriod = 30;
+            Assert.True(client.CheckRestricted());
+            client.ValidityPeriod = 32;
+            Assert.False(client.CheckRestricted());
+        }
+
+        [Fact]
         public void TheMachineIdIsBoundThroughKeyText()
         {
             ActivationClient client = new ActivationClient(string.Empty, Key);
