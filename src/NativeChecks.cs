@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
 namespace App.Licensing
@@ -40,7 +41,7 @@ namespace App.Licensing
             {
                 certificate = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
             }
-            catch (Exception)
+            catch (CryptographicException)
             {
                 isSigned = false;
                 return false;

@@ -68,9 +68,9 @@ namespace App.Licensing.Tests
             ActivationRecord record = new ActivationRecord(10u, 10u, delegate { Interlocked.Increment(ref count); });
             SpinWait.SpinUntil(() => count >= 3, 5000);
             record.Dispose();
-            Thread.Sleep(50);
-            int stopped = count;
             Thread.Sleep(200);
+            int stopped = count;
+            Thread.Sleep(300);
 
             Assert.True(stopped >= 3);
             Assert.Equal(stopped, count);
