@@ -6,8 +6,7 @@ namespace App.Licensing
     internal static class HashUtil
     {
         /// <summary>
-        /// Hashes the data with the algorithm named by its CryptoAPI id (32771 is MD5, 32772 SHA1,
-        /// 32780 SHA256).
+        /// Hashes the data with the algorithm named by its CryptoAPI id (32771 is MD5, 32780 SHA256).
         /// </summary>
         public static byte[] ComputeHash(byte[] data, uint algorithmId)
         {
@@ -15,7 +14,6 @@ namespace App.Licensing
             switch (algorithmId)
             {
                 case 32771u: algorithm = MD5.Create(); break;
-                case 32772u: algorithm = SHA1.Create(); break;
                 case 32780u: algorithm = SHA256.Create(); break;
                 default: throw new ArgumentOutOfRangeException("algorithmId");
             }
