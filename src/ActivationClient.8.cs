@@ -37,9 +37,11 @@ namespace App.Licensing
         /// <summary>
         /// Validates online every DefaultInterval minutes until stopped; RetryCount failures in a
         /// row mark the result as failed. Deferred waits one interval before the first check.
+        /// Runs in the background, so that it does not keep the program alive once it ends.
         /// </summary>
         private void ValidatorLoop()
         {
+            Thread.CurrentThread.IsBackground = true;
             ManualResetEvent stop = stopSignal;
             int interval = DefaultInterval * 60 * 1000;
             int failures = 0;

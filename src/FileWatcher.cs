@@ -5,7 +5,9 @@ namespace App.Licensing
 {
     /// <summary>
     /// Watches the license file while the owner keeps its code in a file, and loads it again when
-    /// the file changes, so that the next Status validates the new code.
+    /// the file changes, so that the next Status validates the new code. A new ProductKey is
+    /// watched from the next Update on, and a folder that does not exist yet from the first Update
+    /// after it is made.
     /// </summary>
     internal sealed class FileWatcher : IDisposable
     {
@@ -25,11 +27,19 @@ namespace App.Licensing
                 Dispose();
                 return;
             }
+            string path = Path.GetFullPath(Owner.ProductKey);
             if (watcher != null)
+            {
+                if (Path.Combine(watcher.Path, watcher.Filter) == path)
+                {
+                    return;
+                }
+                Dispose();
+            }
+            if (!Directory.Exists(Path.GetDirectoryName(path)))
             {
                 return;
             }
-            string path = Path.GetFullPath(Owner.ProductKey);
             watcher = new FileSystemWatcher(Path.GetDirectoryName(path), Path.GetFileName(path));
             watcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.Size | NotifyFilters.FileName;
             watcher.Changed += OnChanged;

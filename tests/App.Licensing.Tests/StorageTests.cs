@@ -49,7 +49,17 @@ namespace App.Licensing.Tests
             File.WriteAllText(path, Code);
 
             Assert.True(SpinWait.SpinUntil(() => client.LicenseKey == Code, 10000));
+
+            string moved = TestKeys.TempPath();
+            client.ProductKey = moved;
+            client.Reporter.Update();
+            File.WriteAllText(moved, "bW92ZWQ=");
+            Assert.True(SpinWait.SpinUntil(() => client.LicenseKey == "bW92ZWQ=", 10000));
             client.ClearCache();
+
+            ActivationClient unsaved = NewClient(LicenseKind.File, string.Empty);
+            unsaved.ProductKey = Path.Combine(TestKeys.TempPath(), "license");
+            Assert.Null(Record.Exception(() => unsaved.Reporter.Update()));
         }
 
         [Fact]
