@@ -36,11 +36,12 @@ namespace App.Licensing
                 }
                 Dispose();
             }
-            if (!Directory.Exists(Path.GetDirectoryName(path)))
+            string folder = Path.GetDirectoryName(path);
+            if (!Directory.Exists(folder))
             {
                 return;
             }
-            watcher = new FileSystemWatcher(Path.GetDirectoryName(path), Path.GetFileName(path));
+            watcher = new FileSystemWatcher(folder, Path.GetFileName(path));
             watcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.Size | NotifyFilters.FileName;
             watcher.Changed += OnChanged;
             watcher.Created += OnChanged;
