@@ -307,8 +307,7 @@ namespace App.Licensing
                 string[] names = { MessageCatalog.GetString(9085), MessageCatalog.GetString(6977) };
                 string[] values = { Encrypt(code), this.OwnerName };
                 string response = this.SendRequest(MessageCatalog.GetString(9151), names, values);
-                string decrypted = this.Decrypt(response);
-                return decrypted;
+                return this.Decrypt(response);
             }
             catch (System.Exception ex)
             {

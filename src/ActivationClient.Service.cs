@@ -220,7 +220,7 @@ namespace App.Licensing {
                 {
                     if (release)
                     {
-                        var previousCount = instanceEvent.Release(1);
+                        instanceEvent.Release(1);
                     }
 
 					instanceEvent.Close();

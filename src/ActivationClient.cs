@@ -195,11 +195,9 @@ namespace App.Licensing
 		{
 			try
 			{
-				bool flag = disposing;
-				if (flag)
+				if (disposing)
 				{
-					bool flag2 = this.Result != LicenseState.Pending;
-					if (flag2)
+					if (this.Result != LicenseState.Pending)
 					{
 						this.CloseStream(true);
 						this.ReleaseSession();
