@@ -331,16 +331,16 @@ namespace App.Licensing
                         success = true;
                     }
                     else {
-                        string str1 = resourceName.Substring(0, index);
-                        str1 = str1.Replace(MessageCatalog.GetString(7914), "");					
-                        string str2 = resourceName.Substring(index + 1);
+                        string baseName = resourceName.Substring(0, index);
+                        baseName = baseName.Replace(MessageCatalog.GetString(7914), "");					
+                        string itemName = resourceName.Substring(index + 1);
                         
-                        System.Resources.ResourceManager rm = new System.Resources.ResourceManager(str1, CallerAssembly);
-                        object obj1 = rm.GetObject(str2);
-                        if (obj1 == null)
+                        System.Resources.ResourceManager resources = new System.Resources.ResourceManager(baseName, CallerAssembly);
+                        object item = resources.GetObject(itemName);
+                        if (item == null)
                             throw new Exception(MessageCatalog.GetString(7766));
-                        LicenseKey = obj1 as string;
-                        rm.ReleaseAllResources();
+                        LicenseKey = item as string;
+                        resources.ReleaseAllResources();
                         success = true;
                     }
                 }
