@@ -73,10 +73,10 @@ namespace App.Licensing
         {
             get
             {
-                if (ProductVersion == null || ProductVersion.Length == 0) { ProductVersion = BuildDescription(); }
-                return ProductVersion;
+                if (RegistryKeyPath == null || RegistryKeyPath.Length == 0) { RegistryKeyPath = BuildDefaultRegistryPath(); }
+                return RegistryKeyPath;
             }
-            set { ProductVersion = value; }
+            set { RegistryKeyPath = value; }
         }
 
         public string RawLicense

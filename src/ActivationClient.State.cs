@@ -46,9 +46,9 @@ namespace App.Licensing
         internal LicenseState Result = LicenseState.Pending;
         internal ValidationState State = ValidationState.NotValidated;
         internal Hashtable Errors = new Hashtable();
-        internal string ProductId;
-        internal string ProductVersion;
-        internal string ContactEmail;
+        internal string LicenseFilePath;
+        internal string RegistryKeyPath;
+        internal string ResourceName;
         internal LicenseKind CurrentKind;
         internal Assembly CallerAssembly;
         internal string LastError;

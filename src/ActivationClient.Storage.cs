@@ -310,10 +310,10 @@ namespace App.Licensing
                 // item "Item".
                 if (CurrentKind == LicenseKind.Resource)
                 {
-                    if (ContactEmail == null || ContactEmail == "")
+                    if (ResourceName == null || ResourceName == "")
                         throw new Exception(MessageCatalog.GetString(7548));
                     
-                    string resourceName = ContactEmail;
+                    string resourceName = ResourceName;
                     FindCallerAssembly();
                     if (CallerAssembly == null)
                         throw new Exception(MessageCatalog.GetString(7641));
@@ -494,7 +494,7 @@ namespace App.Licensing
         /// Puts the Channel text between two catalog strings, or returns an empty string on any
         /// failure.
         /// </summary>
-        private string BuildDescription()
+        private string BuildDefaultRegistryPath()
         {
             try {
                 string keyPath = ArrayUtil.ToText(Channel);
@@ -511,17 +511,17 @@ namespace App.Licensing
         {        
             // An empty default path is stored as well, so a later get tries to build the path
             // again.
-            get { if (ProductId == null || ProductId.Length == 0)
-                    ProductId = BuildDefaultFilePath();
+            get { if (LicenseFilePath == null || LicenseFilePath.Length == 0)
+                    LicenseFilePath = BuildDefaultFilePath();
          
-                return ProductId; }
-            set { ProductId = value; }
+                return LicenseFilePath; }
+            set { LicenseFilePath = value; }
         }
 
         public string SubscriptionKey
         {
-            get { return ContactEmail; }
-            set { ContactEmail = value; }
+            get { return ResourceName; }
+            set { ResourceName = value; }
         }
 	}
 }
