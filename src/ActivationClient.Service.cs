@@ -255,26 +255,26 @@ namespace App.Licensing {
 
         internal RecordHeader Counters {
             get {
-                if (payload == null)
+                if (counters == null)
                 {
-                    payload = CreateTicker();
+                    counters = CreateCounters();
                 }
 
-                return payload;
+                return counters;
             }
         }
-        internal RecordHeader CreateTicker() {
+        internal RecordHeader CreateCounters() {
             return new RecordHeader(this);
         }
 
         internal FileWatcher Reporter {
             get {
-                if (cachedPayload == null)
+                if (reporter == null)
                 {
-                    cachedPayload = CreateWatcher();
+                    reporter = CreateWatcher();
                 }
 
-                return cachedPayload;
+                return reporter;
             }
         }
         internal FileWatcher CreateWatcher() {

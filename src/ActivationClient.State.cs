@@ -63,8 +63,8 @@ namespace App.Licensing
         private ActivationRecord refreshSession;
         private EventHandler released;
         private EventHandler expired;
-        private RecordHeader payload;
-        private FileWatcher cachedPayload;
+        private RecordHeader counters;
+        private FileWatcher reporter;
         private bool hashEnabled;
         private bool isRefreshing;
         private bool isDisposed;
@@ -274,10 +274,10 @@ namespace App.Licensing
 
         internal void ClearCache()
         {
-            if (cachedPayload != null)
+            if (reporter != null)
             {
-                cachedPayload.Dispose();
-                cachedPayload = null;
+                reporter.Dispose();
+                reporter = null;
             }
         }
 

@@ -164,14 +164,14 @@ namespace App.Licensing
         {
             CopyAssemblyData(options);
             EventName = options.EventName;
-            payload = options.payload;
-            // The payload objects are shared with the source, but their Owner is moved to this
-            // instance.
-            if (payload != null)
-                payload.Owner = this;
-            cachedPayload = options.cachedPayload;
-            if (cachedPayload != null)
-                cachedPayload.Owner = this;
+            counters = options.counters;
+            // The counters and the file watcher are shared with the source, but their Owner is moved
+            // to this instance.
+            if (counters != null)
+                counters.Owner = this;
+            reporter = options.reporter;
+            if (reporter != null)
+                reporter.Owner = this;
             Result = options.Result;
             MoveLinks(options);
         }
