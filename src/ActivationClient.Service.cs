@@ -434,10 +434,10 @@ namespace App.Licensing {
 
         [EditorBrowsable(EditorBrowsableState.Never)]
         public Boolean LegacyMode { get {
-            return isDisposed;
+            return legacyMode;
         }
         set {
-            isDisposed = value;
+            legacyMode = value;
         }}
 
         internal void CheckPolicy()
@@ -461,7 +461,7 @@ namespace App.Licensing {
 
                 if ((Checks & CheckKind.RequireOnline) != 0)
                 {
-                    if (!isDisposed)
+                    if (!legacyMode)
                     {
                         return;
                     }

@@ -67,7 +67,7 @@ namespace App.Licensing
         private FileWatcher reporter;
         private bool hashEnabled;
         private bool isRefreshing;
-        private bool isDisposed;
+        private bool legacyMode;
         private ValidationMode currentMode = ValidationMode.Default;
 
         public ActivationClient(string licenseCode, string validationKey)
