@@ -50,7 +50,6 @@ namespace App.Licensing {
             // messageLabel
             // 
             this.messageLabel.Anchor = (((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) | System.Windows.Forms.AnchorStyles.Right));
-            this.messageLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
             this.messageLabel.Location = new System.Drawing.Point(9, 10);
             this.messageLabel.Name = MessageCatalog.GetString(15600);
             this.messageLabel.Size = new System.Drawing.Size(179, 34);
